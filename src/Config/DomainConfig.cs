@@ -17,8 +17,9 @@ namespace PrinterManager.Config
         /// <summary>
         /// API基础域名
         /// 该地址用于打印任务获取接口的基础地址
+        /// 设置环境变量 PRINTERMANAGER_BASE_DOMAIN 时改用其值（如本机的 http://127.0.0.1:8080）
         /// </summary>
-        public const string BASE_DOMAIN = "https://pos.example";
+        public static readonly string BASE_DOMAIN = Environment.GetEnvironmentVariable("PRINTERMANAGER_BASE_DOMAIN") ?? "https://pos.example";
         
         /// <summary>
         /// 获取完整的API地址

@@ -199,7 +199,9 @@ namespace PrinterManager.Services
                         if (parts.Length >= 2)
                         {
                             string key = parts[0].Trim().Replace("\"", "");
-                            string value = parts[1].Trim().Replace("\"", "").Replace("\\\\", "\\");
+                            string value = parts[1].Trim();
+                            // 去掉两端引号后还原EscapeJsonString转义的字符（\" \\ \n \r \t）
+                            value = System.Text.RegularExpressions.Regex.Unescape(value.StartsWith("\"") ? value.Substring(1, value.Length - 2) : value);
                             
                             switch (key)
                             {

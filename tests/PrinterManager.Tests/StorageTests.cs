@@ -1,0 +1,104 @@
+using System;
+using System.IO;
+using System.Linq;
+using Microsoft.Win32;
+using PrinterManager.Models;
+using PrinterManager.Services;
+using Xunit;
+
+namespace PrinterManager.Tests
+{
+    public class StorageTests
+    {
+        private static readonly string ConfigDirectory = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config");
+
+        [Fact]
+        public void ManagedPrintersPersist()
+        {
+            var kept = new Printer { Name = "吧台 \"A\" C:\\new", Type = PrinterType.Network, IPAddress = "127.0.0.1", PaperWidth = 58 };
+            var removed = Files.Usb("后厨USB");
+            var discovery = Files.FreshPrinters(kept, removed);
+            Assert.True(discovery.RemovePrinter(removed.Id));
+
+            var printer = new PrinterDiscoveryService().GetManagedPrinters().Single();
+            Assert.Equal(kept.Id, printer.Id);
+            Assert.Equal(kept.Name, printer.Name);
+            Assert.Equal(PrinterType.Network, printer.Type);
+            Assert.Equal("127.0.0.1", printer.IPAddress);
+            Assert.Equal(58, printer.PaperWidth);
+        }
+
+        [Fact]
+        public void StoreIdSurvivesRestartAndMalformedConfigGivesDefaults()
+        {
+            new ConfigurationService().SetStoreId("39331");
+            Assert.Equal("39331", new ConfigurationService().GetStoreId());
+
+            File.WriteAllText(Path.Combine(ConfigDirectory, "config.xml"), "<Configuration><StoreId>");
+            var config = new ConfigurationService().GetConfiguration();
+            Assert.Equal("", config.StoreId);
+            Assert.Equal(60, config.AutoRefreshInterval);
+        }
+
+        [Fact]
+        public void AlertSettingsRoundTripClampAndDefault()
+        {
+            string file = Path.Combine(ConfigDirectory, "audio_settings.json");
+            File.Delete(file);
+            var defaults = AudioConfigService.LoadAudioSettings();
+            Assert.True(File.Exists(file));
+            Assert.True(defaults.PrinterDisconnected.IsEnabled);
+            Assert.False(defaults.GeneralOrder.IsEnabled);
+
+            defaults.TableOrder.IsEnabled = true;
+            defaults.TableOrder.PlayCount = 3;
+            defaults.TakeoutOrder.PlayCount = 9;
+            AudioConfigService.SaveAudioSettings(defaults);
+            var loaded = AudioConfigService.LoadAudioSettings();
+            Assert.True(loaded.TableOrder.IsEnabled);
+            Assert.Equal(3, loaded.TableOrder.PlayCount);
+            Assert.Equal(3, loaded.TakeoutOrder.PlayCount);
+            Assert.Equal("table_order.mp3", loaded.TableOrder.AudioFile);
+        }
+
+        [Fact]
+        public void AutoStartupEnableAndDisable()
+        {
+            // Windows 总有 Run 键，Mono 的注册表需要先建
+            Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run").Dispose();
+
+            Assert.True(AutoStartupService.EnableAutoStartup());
+            Assert.True(AutoStartupService.IsAutoStartupEnabled());
+            using (var run = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run"))
+                Assert.EndsWith("--autostart", (string)run.GetValue("PrinterManager"));
+
+            Assert.True(AutoStartupService.DisableAutoStartup());
+            Assert.False(AutoStartupService.IsAutoStartupEnabled());
+        }
+
+        [Fact]
+        public void TaskListDataIsExtractedAndSaved()
+        {
+            var extractor = new TaskDataExtractor(Files.FreshPrinters());
+            var info = extractor.ExtractTaskInfoList(Json.Envelope(Json.Task(1367, 2, "Xprinter XP-58", Json.Receipt))).Single();
+            Assert.Equal("104", info.OrderNumber);
+            Assert.Equal("收银台", info.OrderChannel);
+            Assert.Equal("Xprinter XP-58", info.PrinterName);
+            Assert.Equal("【堂食订单】", info.PrintType);
+
+            string saved = TaskDataService.LoadTaskData("1367");
+            Assert.Contains("\"print_sn\":\"Xprinter XP-58\"", saved);
+            Assert.Equal(saved, TaskDataService.GetTodayTaskData().Single().OriginalData);
+            Assert.Null(TaskDataService.LoadTaskData("404"));
+        }
+
+        [Fact]
+        public void LogLineIsReadBack()
+        {
+            string line = "测试日志 " + Guid.NewGuid();
+            LogService.LogInfo(line);
+            Assert.Contains($"[INFO] {line}", File.ReadAllText(LogService.GetTodayLogFile()));
+            Assert.Contains(line, LogService.ReadTodayLog());
+        }
+    }
+}
