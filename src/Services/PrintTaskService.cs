@@ -227,6 +227,15 @@ namespace PrinterManager.Services
         }
         
         /// <summary>
+        /// 处理打印任务数据（补打）
+        /// </summary>
+        /// <param name="jsonData">打印任务JSON数据</param>
+        public void ProcessPrintTasks(string jsonData)
+        {
+            _taskProcessor.ProcessPrintTasks(jsonData);
+        }
+        
+        /// <summary>
         /// 启动服务
         /// </summary>
         public void StartService()
