@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using PrinterManager.Models;
 
 namespace PrinterManager.Services
@@ -759,8 +760,8 @@ namespace PrinterManager.Services
         {
             try
             {
-                // 生成ESC/POS命令
-                byte[] escposCommands = GenerateESCPOSCommands(task);
+                // 生成ESC/POS命令，按打印份数重复（未给出份数时打印一份）
+                byte[] escposCommands = Enumerable.Repeat(GenerateESCPOSCommands(task), Math.Max(1, task.PrintNum)).SelectMany(copy => copy).ToArray();
 
                 // 根据打印机类型选择相应的打印方法
                 if (printer.Type == PrinterType.USB)

@@ -89,6 +89,27 @@ namespace PrinterManager.Tests
             finally { service.Dispose(); }
         }
 
+        [Theory]
+        [InlineData(2)]
+        [InlineData(1)]
+        public void TaskPrintsPrintNumCopiesAndReportsOnce(int copies)
+        {
+            using (var printer = new PrinterListener())
+            {
+                var processor = new PrintTaskProcessor(Files.FreshPrinters(Files.Network(printer.Port)));
+                var statuses = new ConcurrentQueue<TaskProcessStatus>();
+                processor.OnTaskStatusUpdated += (id, status, text) => statuses.Enqueue(status);
+
+                processor.ProcessPrintTasks(Json.Envelope(Json.TaskWithCopies(502, 1, "127.0.0.1", copies, Json.Receipt)));
+
+                byte[] job = printer.WaitForJob();
+                Assert.Equal(copies, Bytes.Count(job, Cut));
+                Assert.Equal(copies, Bytes.Count(job, Bytes.Gbk.GetBytes("取餐号: 104")));
+                Assert.Equal(TaskProcessStatus.Completed, statuses.Single());
+                processor.Dispose();
+            }
+        }
+
         [Fact]
         public void UsbTaskForOfflinePrinterWaitsAndUnmanagedPrinterIsSkipped()
         {
