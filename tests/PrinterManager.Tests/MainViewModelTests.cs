@@ -13,7 +13,7 @@ namespace PrinterManager.Tests
     public class MainViewModelTests
     {
         /// <summary>门店ID写入 config.xml，打印机列表换成给定的，然后建主视图模型（无同步上下文，更新直接执行）</summary>
-        private static MainViewModel NewViewModel(string storeId, params Printer[] printers)
+        internal static MainViewModel NewViewModel(string storeId, params Printer[] printers)
         {
             new ConfigurationService().SetStoreId(storeId);
             Files.FreshPrinters(printers);
@@ -21,7 +21,7 @@ namespace PrinterManager.Tests
             return new MainViewModel();
         }
 
-        private static PrintTaskInfo WaitForStatus(MainViewModel viewModel, string taskId, TaskProcessStatus status)
+        internal static PrintTaskInfo WaitForStatus(MainViewModel viewModel, string taskId, TaskProcessStatus status)
         {
             Wait.Until(() => viewModel.Tasks.Any(t => t.TaskId == taskId && t.ProcessStatus == status));
             return viewModel.Tasks.First(t => t.TaskId == taskId);
