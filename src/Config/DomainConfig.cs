@@ -1,5 +1,6 @@
 /*
- * Builds absolute request URLs by joining one fixed base address with an API path. GetApiUrl makes
+ * Builds absolute request URLs by joining one base address (the production address, or the
+ * PRINTERMANAGER_BASE_DOMAIN environment variable when set) with an API path. GetApiUrl makes
  * sure the path starts with a slash. PrintWaitUrl and PrinterCheckUrl call it on every read, and
  * they repeat the same path strings that ApiPaths holds as constants.
  */
