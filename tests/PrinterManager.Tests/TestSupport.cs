@@ -35,7 +35,7 @@ namespace PrinterManager.Tests
             new Thread(Serve) { IsBackground = true }.Start();
         }
 
-        /// <summary>确保服务器已启动、基础地址已指向本机</summary>
+        /// <summary>换上新的应答方式并清空已记录的 Storeid（首次调用时启动服务器、把基础地址指向本机）</summary>
         public static void Reset(Func<string, Tuple<int, string>> respond)
         {
             Respond = respond;
