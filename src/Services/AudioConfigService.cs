@@ -35,16 +35,23 @@ namespace PrinterManager.Services
         static AudioConfigService()
         {
             // The static constructor runs once before the class is first used, so the Config
-            // directory exists before any save or load. An exception here surfaces as a
-            // TypeInitializationException on every later call to the class.
+            // directory exists before any save or load. If it cannot be created, the failure is
+            // logged and the load and save methods fall back as they do for any other error.
             string baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
             _configDirectory = Path.Combine(baseDirectory, "Config");
             _configFilePath = Path.Combine(_configDirectory, "audio_settings.json");
             
             // 确保配置目录存在
-            if (!Directory.Exists(_configDirectory))
+            try
             {
-                Directory.CreateDirectory(_configDirectory);
+                if (!Directory.Exists(_configDirectory))
+                {
+                    Directory.CreateDirectory(_configDirectory);
+                }
+            }
+            catch (Exception ex)
+            {
+                LogService.LogError($"创建配置目录失败: {ex.Message}");
             }
         }
         

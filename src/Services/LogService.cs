@@ -25,14 +25,20 @@ namespace PrinterManager.Services
         static LogService()
         {
             // BaseDirectory is the application folder, so logs go to its Logs subfolder. If
-            // creating the folder fails, the type initializer throws and every later use of
-            // LogService raises TypeInitializationException.
+            // creating the folder fails, each later write fails and is swallowed like any other.
             LogDirectory = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs");
             
             // 确保日志目录存在
-            if (!Directory.Exists(LogDirectory))
+            try
             {
-                Directory.CreateDirectory(LogDirectory);
+                if (!Directory.Exists(LogDirectory))
+                {
+                    Directory.CreateDirectory(LogDirectory);
+                }
+            }
+            catch (Exception)
+            {
+                // 静默处理，日志写入失败不影响主程序
             }
         }
 

@@ -16,9 +16,16 @@ namespace PrinterManager.Services
             string configDirectory = Path.Combine(appDirectory, "Config");
             
             // 确保目录存在
-            if (!Directory.Exists(configDirectory))
+            try
             {
-                Directory.CreateDirectory(configDirectory);
+                if (!Directory.Exists(configDirectory))
+                {
+                    Directory.CreateDirectory(configDirectory);
+                }
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine($"创建配置目录失败：{ex.Message}");
             }
             
             _dataFilePath = Path.Combine(configDirectory, "printers.json");

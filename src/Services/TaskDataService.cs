@@ -27,9 +27,16 @@ namespace PrinterManager.Services
             string appPath = AppDomain.CurrentDomain.BaseDirectory;
             _taskDataDirectory = System.IO.Path.Combine(appPath, "TaskData");
             
-            if (!System.IO.Directory.Exists(_taskDataDirectory))
+            try
             {
-                System.IO.Directory.CreateDirectory(_taskDataDirectory);
+                if (!System.IO.Directory.Exists(_taskDataDirectory))
+                {
+                    System.IO.Directory.CreateDirectory(_taskDataDirectory);
+                }
+            }
+            catch (Exception ex)
+            {
+                LogService.LogError($"创建任务数据目录失败: {ex.Message}");
             }
         }
         

@@ -62,6 +62,38 @@ namespace PrinterManager.Tests
         }
 
         [Fact]
+        public void UnwritableAppFolderStillGivesDefaults()
+        {
+            // 程序目录里 Config、Logs、TaskData 的位置被同名文件占着，目录建不起来（root 下无法靠权限模拟）
+            string folder = Path.Combine(Path.GetTempPath(), "pm_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            foreach (var file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory).Where(f => f.EndsWith(".dll") || f.EndsWith(".exe")))
+                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+            foreach (var name in new[] { "Config", "Logs", "TaskData" })
+                File.WriteAllText(Path.Combine(folder, name), "");
+            var domain = AppDomain.CreateDomain("unwritable", null, new AppDomainSetup { ApplicationBase = folder });
+            try
+            {
+                domain.DoCallBack(UseServicesInUnwritableFolder);
+                Assert.Equal(true, domain.GetData("defaults"));
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+                Directory.Delete(folder, true);
+            }
+        }
+
+        private static void UseServicesInUnwritableFolder()
+        {
+            LogService.LogInfo("程序目录不可写");
+            bool defaults = AudioConfigService.LoadAudioSettings().PrinterDisconnected.IsEnabled
+                && TaskDataService.GetTodayTaskData().Count == 0
+                && new PrinterDiscoveryService().GetManagedPrinters().Count == 0;
+            AppDomain.CurrentDomain.SetData("defaults", defaults);
+        }
+
+        [Fact]
         public void AutoStartupEnableAndDisable()
         {
             // Windows 总有 Run 键，Mono 的注册表需要先建
