@@ -90,9 +90,9 @@ namespace PrinterManager.Services
                     {
                         if (enable)
                         {
-                            // 获取可执行文件路径
+                            // 获取可执行文件路径（加引号和自启动参数，与AutoStartupService写入的一致）
                             string executablePath = System.Reflection.Assembly.GetExecutingAssembly().Location;
-                            registryKey.SetValue(AppName, executablePath);
+                            registryKey.SetValue(AppName, $"\"{executablePath}\" --autostart");
                         }
                         else
                         {

@@ -106,6 +106,14 @@ namespace PrinterManager.Tests
 
             Assert.True(AutoStartupService.DisableAutoStartup());
             Assert.False(AutoStartupService.IsAutoStartupEnabled());
+
+            // 通过配置保存开启时写入同样的启动项
+            var configService = new ConfigurationService();
+            configService.GetConfiguration().StartWithWindows = true;
+            configService.SaveConfiguration();
+            using (var run = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run"))
+                Assert.EndsWith("--autostart", (string)run.GetValue("PrinterManager"));
+            Assert.True(AutoStartupService.DisableAutoStartup());
         }
 
         [Fact]
