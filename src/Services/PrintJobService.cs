@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Management;
 using PrinterManager.Models;
 
@@ -21,8 +22,8 @@ namespace PrinterManager.Services
             
             try
             {
-                // 使用WMI查询打印任务
-                string query = $"SELECT * FROM Win32_PrintJob WHERE PrinterName LIKE '%{printerName.Replace("\\", "\\\\").Replace("'", "\\'")}%'";
+                // 使用WMI查询打印任务（Win32_PrintJob 的 Name 为“打印机名, 任务ID”）
+                string query = $"SELECT * FROM Win32_PrintJob WHERE Name LIKE '%{printerName.Replace("\\", "\\\\").Replace("'", "\\'")}%'";
                 using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(query))
                 {
                     foreach (ManagementObject job in searcher.Get())
@@ -32,7 +33,8 @@ namespace PrinterManager.Services
                         // 获取基本属性
                         printJob.Id = job["JobId"].ToString();
                         printJob.DocumentName = job["Document"] != null ? job["Document"].ToString() : "未知文档";
-                        printJob.PrinterName = job["PrinterName"] != null ? job["PrinterName"].ToString() : printerName;
+                        string jobName = job["Name"] != null ? job["Name"].ToString() : "";
+                        printJob.PrinterName = jobName.Contains(",") ? jobName.Substring(0, jobName.LastIndexOf(',')) : printerName;
                         
                         // 获取状态
                         if (job["JobStatus"] != null)
@@ -65,10 +67,10 @@ namespace PrinterManager.Services
                             printJob.CompletedPages = pagesPrinted;
                         }
                         
-                        // 获取提交时间
+                        // 获取提交时间（WMI日期格式 yyyyMMddHHmmss.ffffff+UUU，本地时间）
                         if (job["TimeSubmitted"] != null)
                         {
-                            if (DateTime.TryParse(job["TimeSubmitted"].ToString(), out DateTime submittedTime))
+                            if (DateTime.TryParseExact(job["TimeSubmitted"].ToString().Split('.')[0], "yyyyMMddHHmmss", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime submittedTime))
                             {
                                 printJob.SubmittedTime = submittedTime;
                             }
@@ -127,7 +129,8 @@ namespace PrinterManager.Services
                         // 获取基本属性
                         printJob.Id = job["JobId"].ToString();
                         printJob.DocumentName = job["Document"] != null ? job["Document"].ToString() : "未知文档";
-                        printJob.PrinterName = job["PrinterName"] != null ? job["PrinterName"].ToString() : "未知打印机";
+                        string jobName = job["Name"] != null ? job["Name"].ToString() : "";
+                        printJob.PrinterName = jobName.Contains(",") ? jobName.Substring(0, jobName.LastIndexOf(',')) : "未知打印机";
                         
                         // 获取状态
                         if (job["JobStatus"] != null)
@@ -160,10 +163,10 @@ namespace PrinterManager.Services
                             printJob.CompletedPages = pagesPrinted;
                         }
                         
-                        // 获取提交时间
+                        // 获取提交时间（WMI日期格式 yyyyMMddHHmmss.ffffff+UUU，本地时间）
                         if (job["TimeSubmitted"] != null)
                         {
-                            if (DateTime.TryParse(job["TimeSubmitted"].ToString(), out DateTime submittedTime))
+                            if (DateTime.TryParseExact(job["TimeSubmitted"].ToString().Split('.')[0], "yyyyMMddHHmmss", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime submittedTime))
                             {
                                 printJob.SubmittedTime = submittedTime;
                             }
@@ -212,7 +215,7 @@ namespace PrinterManager.Services
         {
             try
             {
-                string query = $"SELECT * FROM Win32_PrintJob WHERE PrinterName LIKE '%{printerName.Replace("\\", "\\\\").Replace("'", "\\'")}%' AND JobId = '{(jobId ?? string.Empty).Replace("\\", "\\\\").Replace("'", "\\'")}'";
+                string query = $"SELECT * FROM Win32_PrintJob WHERE Name LIKE '%{printerName.Replace("\\", "\\\\").Replace("'", "\\'")}%' AND JobId = '{(jobId ?? string.Empty).Replace("\\", "\\\\").Replace("'", "\\'")}'";
                 using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(query))
                 {
                     foreach (ManagementObject job in searcher.Get())
@@ -240,7 +243,7 @@ namespace PrinterManager.Services
         {
             try
             {
-                string query = $"SELECT * FROM Win32_PrintJob WHERE PrinterName LIKE '%{printerName.Replace("\\", "\\\\").Replace("'", "\\'")}%' AND JobId = '{(jobId ?? string.Empty).Replace("\\", "\\\\").Replace("'", "\\'")}'";
+                string query = $"SELECT * FROM Win32_PrintJob WHERE Name LIKE '%{printerName.Replace("\\", "\\\\").Replace("'", "\\'")}%' AND JobId = '{(jobId ?? string.Empty).Replace("\\", "\\\\").Replace("'", "\\'")}'";
                 using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(query))
                 {
                     foreach (ManagementObject job in searcher.Get())
@@ -268,7 +271,7 @@ namespace PrinterManager.Services
         {
             try
             {
-                string query = $"SELECT * FROM Win32_PrintJob WHERE PrinterName LIKE '%{printerName.Replace("\\", "\\\\").Replace("'", "\\'")}%' AND JobId = '{(jobId ?? string.Empty).Replace("\\", "\\\\").Replace("'", "\\'")}'";
+                string query = $"SELECT * FROM Win32_PrintJob WHERE Name LIKE '%{printerName.Replace("\\", "\\\\").Replace("'", "\\'")}%' AND JobId = '{(jobId ?? string.Empty).Replace("\\", "\\\\").Replace("'", "\\'")}'";
                 using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(query))
                 {
                     foreach (ManagementObject job in searcher.Get())
