@@ -51,12 +51,12 @@ namespace PrinterManager.Services
                     StopMonitoring();
                 }
 
-                // 清空缓存并进行初始检查
-                _printerStatusCache.Clear();
+                // 清空缓存并进行初始检查（缓存也被定时器线程读写，访问时加锁）
+                lock (_printerStatusCache) _printerStatusCache.Clear();
                 foreach (var printerName in printerNames)
                 {
                     var isOnline = CheckUSBPrinterStatus(printerName);
-                    _printerStatusCache[printerName] = isOnline;
+                    lock (_printerStatusCache) _printerStatusCache[printerName] = isOnline;
                     
                     // 如果打印机初始状态为断开，立即触发事件
                     if (!isOnline && PrinterStatusChanged != null)
@@ -110,7 +110,7 @@ namespace PrinterManager.Services
             {
                 // 检查打印机初始状态
                 var isOnline = CheckUSBPrinterStatus(printerName);
-                _printerStatusCache[printerName] = isOnline;
+                lock (_printerStatusCache) _printerStatusCache[printerName] = isOnline;
                 
                 // 如果打印机初始状态为断开，立即触发事件
                 if (!isOnline)
@@ -146,9 +146,12 @@ namespace PrinterManager.Services
 
             try
             {
-                if (_printerStatusCache.ContainsKey(printerName))
+                lock (_printerStatusCache)
                 {
-                    _printerStatusCache.Remove(printerName);
+                    if (_printerStatusCache.ContainsKey(printerName))
+                    {
+                        _printerStatusCache.Remove(printerName);
+                    }
                 }
             }
             catch (Exception ex)
@@ -164,9 +167,12 @@ namespace PrinterManager.Services
         {
             if (_isDisposed || string.IsNullOrEmpty(printerName)) return false;
 
-            if (_printerStatusCache.ContainsKey(printerName))
+            lock (_printerStatusCache)
             {
-                return _printerStatusCache[printerName];
+                if (_printerStatusCache.ContainsKey(printerName))
+                {
+                    return _printerStatusCache[printerName];
+                }
             }
 
             return CheckUSBPrinterStatus(printerName);
@@ -193,21 +199,24 @@ namespace PrinterManager.Services
                     bool hasChanged = false;
                     bool previousStatus = false;
                     
-                    if (_printerStatusCache.ContainsKey(printerName))
+                    lock (_printerStatusCache)
                     {
-                        previousStatus = _printerStatusCache[printerName];
-                    }
-                    else
-                    {
-                        // 新发现的打印机，直接记录当前状态
-                        _printerStatusCache[printerName] = currentStatus;
-                        previousStatus = currentStatus;
+                        if (_printerStatusCache.ContainsKey(printerName))
+                        {
+                            previousStatus = _printerStatusCache[printerName];
+                        }
+                        else
+                        {
+                            // 新发现的打印机，直接记录当前状态
+                            _printerStatusCache[printerName] = currentStatus;
+                            previousStatus = currentStatus;
+                        }
                     }
 
                     // 检查状态是否发生变化
                     if (currentStatus != previousStatus)
                     {
-                        _printerStatusCache[printerName] = currentStatus;
+                        lock (_printerStatusCache) _printerStatusCache[printerName] = currentStatus;
                         
                         // 触发状态变化事件
                         if (PrinterStatusChanged != null)
@@ -226,7 +235,7 @@ namespace PrinterManager.Services
                     else
                     {
                         // 状态未改变，仅更新缓存确保一致性
-                        _printerStatusCache[printerName] = currentStatus;
+                        lock (_printerStatusCache) _printerStatusCache[printerName] = currentStatus;
                     }
                 }
             }
@@ -336,7 +345,7 @@ namespace PrinterManager.Services
                 StopMonitoring();
                 if (_printerStatusCache != null)
                 {
-                    _printerStatusCache.Clear();
+                    lock (_printerStatusCache) _printerStatusCache.Clear();
                 }
                 _isDisposed = true;
             }
