@@ -549,11 +549,14 @@ namespace PrinterManager.Services
                 return "";
             
             start += pattern.Length;
-            int end = json.IndexOf("\"", start);
-            if (end == -1)
+            // 跳过转义字符找到结束引号，再还原转义（\" \\ \n \uXXXX 等）
+            int end = start;
+            while (end < json.Length && json[end] != '"')
+                end += json[end] == '\\' ? 2 : 1;
+            if (end >= json.Length)
                 return "";
             
-            return json.Substring(start, end - start);
+            return System.Text.RegularExpressions.Regex.Unescape(json.Substring(start, end - start));
         }
         
         /// <summary>

@@ -46,13 +46,15 @@ namespace PrinterManager.Tests
                 var statuses = new ConcurrentQueue<string>();
                 service.TaskStatusUpdated += (id, status, text) => statuses.Enqueue($"{id}:{status}:{text}");
                 service.SetUSBPrinterMonitor(new USBPrinterMonitor());
-                PosServer.ServeOnce(Json.Task(501, 1, "127.0.0.1", Json.Receipt));
+                // 文本里的引号在JSON中转义为 \"
+                PosServer.ServeOnce(Json.Task(501, 1, "127.0.0.1", Json.Receipt.Concat(new[] { "备注: 少放\\\"辣\\\"" }).ToArray()));
                 service.StoreId = "39331";
                 service.StartService();
                 try
                 {
                     byte[] receipt = printer.WaitForJob();
                     Assert.All(Json.Receipt, line => Assert.True(Bytes.Contains(receipt, line), line));
+                    Assert.True(Bytes.Contains(receipt, "备注: 少放\"辣\"\n"));
                     Wait.Until(() => statuses.Contains("501:Completed:成功"));
                     Assert.Equal("39331", PosServer.StoreIds.First());
                 }
