@@ -385,10 +385,13 @@ namespace PrinterManager.Services
                 if (startIndex == -1) return "";
                 
                 startIndex += searchKey.Length;
-                int endIndex = json.IndexOf("\"", startIndex);
-                if (endIndex == -1) return "";
+                // 跳过转义字符找到结束引号，再还原转义
+                int endIndex = startIndex;
+                while (endIndex < json.Length && json[endIndex] != '"')
+                    endIndex += json[endIndex] == '\\' ? 2 : 1;
+                if (endIndex >= json.Length) return "";
                 
-                return json.Substring(startIndex, endIndex - startIndex);
+                return System.Text.RegularExpressions.Regex.Unescape(json.Substring(startIndex, endIndex - startIndex));
             }
             catch
             {
