@@ -9,6 +9,8 @@ namespace PrinterManager.Services
     public class PrinterDataService
     {
         private readonly string _dataFilePath;
+        // 已有的数据文件读取失败时不再保存，免得用空列表覆盖已保存的打印机
+        private bool _loadFailed;
 
         public PrinterDataService()
         {
@@ -33,6 +35,11 @@ namespace PrinterManager.Services
 
         public bool SavePrinters(List<Printer> printers)
         {
+            if (_loadFailed)
+            {
+                Console.WriteLine("打印机数据读取失败过，不保存以免覆盖原有数据");
+                return false;
+            }
             try
             {
                 // 手动序列化，确保兼容.NET Framework 4.8
@@ -65,6 +72,7 @@ namespace PrinterManager.Services
             catch (Exception ex)
             {
                 Console.WriteLine($"加载打印机数据失败：{ex.Message}");
+                _loadFailed = true;
                 return new List<Printer>();
             }
         }

@@ -26,6 +26,13 @@ namespace PrinterManager.Tests
             Assert.Equal(PrinterType.Network, printer.Type);
             Assert.Equal("127.0.0.1", printer.IPAddress);
             Assert.Equal(58, printer.PaperWidth);
+
+            // 启动时文件被占用读不到，之后添加打印机也不能覆盖已保存的打印机
+            PrinterDiscoveryService whileLocked;
+            using (File.Open(Path.Combine(ConfigDirectory, "printers.json"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                whileLocked = new PrinterDiscoveryService();
+            whileLocked.AddPrinter(Files.Usb("后厨USB"));
+            Assert.Equal(kept.Id, new PrinterDiscoveryService().GetManagedPrinters().Single().Id);
         }
 
         [Fact]
