@@ -1,8 +1,8 @@
 /*
  * Represents one print job as a bindable object that raises change notification from every stored
- * property. Progress and StatusText have no backing fields and are computed on read. To cover
- * them, the CompletedPages and Status setters raise a second notification for the derived
- * property. FormattedSize renders the KB size on demand in the same way.
+ * property. Progress, StatusText and FormattedSize have no backing fields and are computed on
+ * read. To cover them, the Pages, CompletedPages, Status and Size setters raise a second
+ * notification for the derived property.
  */
 using System;
 using System.ComponentModel;
@@ -117,6 +117,7 @@ namespace PrinterManager.Models
                 {
                     _pages = value; 
                     OnPropertyChanged(nameof(Pages));
+                    OnPropertyChanged(nameof(Progress));
                 }
             }
         }
@@ -173,6 +174,7 @@ namespace PrinterManager.Models
                 {
                     _size = value; 
                     OnPropertyChanged(nameof(Size));
+                    OnPropertyChanged(nameof(FormattedSize));
                 }
             }
         }
