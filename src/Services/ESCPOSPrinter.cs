@@ -692,7 +692,7 @@ namespace PrinterManager.Services
                 // 如果失败，返回文本替代二维码
                 List<byte> fallback = new List<byte>();
                 string alternativeText = "◆二维码◆\n" + text + "\n(打印机暂不支持二维码)";
-                fallback.AddRange(Encoding.UTF8.GetBytes(alternativeText));
+                fallback.AddRange(GetChineseEncoding().GetBytes(alternativeText));
                 return fallback.ToArray();
             }
         }
