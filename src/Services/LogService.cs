@@ -184,8 +184,12 @@ namespace PrinterManager.Services
                 if (File.Exists(logFilePath))
                 {
                     // Returns the whole file. An empty string comes back both when today's file is
-                    // missing and when reading fails, so callers cannot tell the two apart.
-                    return File.ReadAllText(logFilePath, Encoding.UTF8);
+                    // missing and when reading fails, so callers cannot tell the two apart. The
+                    // write lock keeps the read from meeting a line being appended.
+                    lock (LogLock)
+                    {
+                        return File.ReadAllText(logFilePath, Encoding.UTF8);
+                    }
                 }
                 return "";
             }
