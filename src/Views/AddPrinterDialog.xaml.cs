@@ -1080,15 +1080,20 @@ namespace PrinterManager.Views
             {
                 // 查询WMI获取打印机属性
                 var escapedName = printerName.Replace("\\", "\\\\").Replace("'", "\\'");
-                var searcher = new ManagementObjectSearcher(
-                    $"SELECT * FROM Win32_Printer WHERE Name = '{escapedName}'");
-                
-                foreach (ManagementObject printer in searcher.Get())
+                using (var searcher = new ManagementObjectSearcher(
+                    $"SELECT * FROM Win32_Printer WHERE Name = '{escapedName}'"))
+                using (var results = searcher.Get())
                 {
-                    var portName = printer["PortName"]?.ToString();
-                    if (!string.IsNullOrEmpty(portName) && portName.StartsWith("USB", StringComparison.OrdinalIgnoreCase))
+                    foreach (ManagementObject printer in results)
                     {
-                        return true;
+                        using (printer)
+                        {
+                            var portName = printer["PortName"]?.ToString();
+                            if (!string.IsNullOrEmpty(portName) && portName.StartsWith("USB", StringComparison.OrdinalIgnoreCase))
+                            {
+                                return true;
+                            }
+                        }
                     }
                 }
             }
