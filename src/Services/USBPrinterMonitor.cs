@@ -267,44 +267,48 @@ namespace PrinterManager.Services
                 // 使用WMI查询USB打印机状态
                 using (var searcher = new ManagementObjectSearcher(
                     "SELECT * FROM Win32_Printer WHERE Name = '" + printerName.Replace("\\", "\\\\").Replace("'", "''") + "'"))
+                using (var results = searcher.Get())
                 {
-                    foreach (ManagementObject printer in searcher.Get())
+                    foreach (ManagementObject printer in results)
                     {
-                        // 获取打印机状态码
-                        var printerStatus = printer["PrinterStatus"];
-                        var workOffline = printer["WorkOffline"];
-                        var availability = printer["Availability"];
-                        
-                        // 检查是否离线
-                        if (workOffline != null && (bool)workOffline)
+                        using (printer)
                         {
-                            return false;
-                        }
+                            // 获取打印机状态码
+                            var printerStatus = printer["PrinterStatus"];
+                            var workOffline = printer["WorkOffline"];
+                            var availability = printer["Availability"];
                         
-                        // 检查可用性状态
-                        if (availability != null)
-                        {
-                            int availabilityInt = Convert.ToInt32(availability);
-                            // 3 = 可用, 其他 = 不可用
-                            if (availabilityInt != 3)
+                            // 检查是否离线
+                            if (workOffline != null && (bool)workOffline)
                             {
                                 return false;
                             }
-                        }
                         
-                        // 检查端口类型是否为USB
-                        var portName = printer["PortName"];
-                        if (portName != null)
-                        {
-                            string port = portName.ToString();
-                            // USB端口通常以USB开头，如USB001, USB002等
-                            if (!port.StartsWith("USB", StringComparison.OrdinalIgnoreCase))
+                            // 检查可用性状态
+                            if (availability != null)
                             {
-                                return false;
+                                int availabilityInt = Convert.ToInt32(availability);
+                                // 3 = 可用, 其他 = 不可用
+                                if (availabilityInt != 3)
+                                {
+                                    return false;
+                                }
                             }
-                        }
                         
-                        return true; // 打印机在线且状态正常
+                            // 检查端口类型是否为USB
+                            var portName = printer["PortName"];
+                            if (portName != null)
+                            {
+                                string port = portName.ToString();
+                                // USB端口通常以USB开头，如USB001, USB002等
+                                if (!port.StartsWith("USB", StringComparison.OrdinalIgnoreCase))
+                                {
+                                    return false;
+                                }
+                            }
+                        
+                            return true; // 打印机在线且状态正常
+                        }
                     }
                 }
                 
