@@ -887,6 +887,10 @@ namespace PrinterManager.Services
                     if (content.Bold == 1)
                         commands.AddRange(GetEpsonBoldCommand(true));
                     
+                    // 设置下划线
+                    if (content.Underline == 1)
+                        commands.AddRange(new byte[] { 0x1B, 0x2D, 0x01, 0x1C, 0x2D, 0x01 }); // ESC - 1（西文）、FS - 1（汉字）
+                    
                     // 添加文本内容
                     commands.AddRange(GetEpsonTextCommand(content.Text));
                     
@@ -896,6 +900,9 @@ namespace PrinterManager.Services
                     // 重置格式
                     if (content.Bold == 1)
                         commands.AddRange(GetEpsonBoldCommand(false));
+                    
+                    if (content.Underline == 1)
+                        commands.AddRange(new byte[] { 0x1B, 0x2D, 0x00, 0x1C, 0x2D, 0x00 }); // ESC - 0、FS - 0
                     
                     // 重置字体大小
                     if (content.WidthEnlarge > 0 || content.HeightEnlarge > 0)
