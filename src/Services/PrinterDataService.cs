@@ -161,10 +161,21 @@ namespace PrinterManager.Services
             List<string> objects = new List<string>();
             int braceCount = 0;
             int start = 0;
+            bool inString = false;
             
             for (int i = 0; i < content.Length; i++)
             {
-                if (content[i] == '{')
+                // 字符串里的花括号不计数（跳过转义字符）
+                if (inString)
+                {
+                    if (content[i] == '\\') i++;
+                    else if (content[i] == '"') inString = false;
+                }
+                else if (content[i] == '"')
+                {
+                    inString = true;
+                }
+                else if (content[i] == '{')
                 {
                     if (braceCount == 0)
                     {
