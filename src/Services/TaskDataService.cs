@@ -231,10 +231,19 @@ namespace PrinterManager.Services
                         // 简单的内容提取（考虑基本的嵌套）
                         int braceCount = 0;
                         int objectEnd = objectStart;
+                        bool inString = false;
                         
                         for (int i = objectStart; i < json.Length; i++)
                         {
-                            if (json[i] == '{') braceCount++;
+                            // 字符串里的花括号不计数（跳过转义字符）
+                            if (inString)
+                            {
+                                if (json[i] == '\\') i++;
+                                else if (json[i] == '"') inString = false;
+                                continue;
+                            }
+                            if (json[i] == '"') inString = true;
+                            else if (json[i] == '{') braceCount++;
                             else if (json[i] == '}') braceCount--;
                             
                             if (braceCount == 0)
