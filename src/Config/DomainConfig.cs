@@ -1,8 +1,8 @@
 /*
  * Builds absolute request URLs by joining one base address (the production address, or the
  * PRINTERMANAGER_BASE_DOMAIN environment variable when set) with an API path. GetApiUrl makes
- * sure the path starts with a slash. PrintWaitUrl and PrinterCheckUrl call it on every read, and
- * they repeat the same path strings that ApiPaths holds as constants.
+ * sure the path starts with a slash. PrintWaitUrl and PrinterCheckUrl call it on every read with
+ * the paths that ApiPaths holds as constants.
  */
 using System;
 using System.Net.Http;
@@ -49,12 +49,12 @@ namespace PrinterManager.Config
         /// <summary>
         /// 打印任务获取接口URL
         /// </summary>
-        public static string PrintWaitUrl => GetApiUrl("/api/v2/common/local/print/wait");
+        public static string PrintWaitUrl => GetApiUrl(ApiPaths.PRINT_WAIT);
         
         /// <summary>
         /// 打印机连接状态检测接口URL
         /// </summary>
-        public static string PrinterCheckUrl => GetApiUrl("/api/v2/common/local/print/chk");
+        public static string PrinterCheckUrl => GetApiUrl(ApiPaths.PRINTER_CHECK);
         
         /// <summary>
         /// API路径常量
