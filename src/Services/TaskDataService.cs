@@ -153,7 +153,6 @@ namespace PrinterManager.Services
             {
                 DateTime cutoffDate = DateTime.Now.AddDays(-daysToKeep);
                 var files = System.IO.Directory.GetFiles(_taskDataDirectory, "task_*.json");
-                int deletedCount = 0;
                 
                 foreach (var file in files)
                 {
@@ -161,7 +160,6 @@ namespace PrinterManager.Services
                     if (fileInfo.LastWriteTime < cutoffDate)
                     {
                         System.IO.File.Delete(file);
-                        deletedCount++;
                     }
                 }
             }

@@ -196,7 +196,6 @@ namespace PrinterManager.Services
                     var currentStatus = CheckUSBPrinterStatus(printerName);
                     
                     // 确保当前打印机有状态记录
-                    bool hasChanged = false;
                     bool previousStatus = false;
                     
                     lock (_printerStatusCache)
@@ -273,8 +272,7 @@ namespace PrinterManager.Services
                     {
                         using (printer)
                         {
-                            // 获取打印机状态码
-                            var printerStatus = printer["PrinterStatus"];
+                            // 获取打印机离线标志与可用性
                             var workOffline = printer["WorkOffline"];
                             var availability = printer["Availability"];
                         
