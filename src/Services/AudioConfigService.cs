@@ -214,8 +214,7 @@ namespace PrinterManager.Services
                 if (startIndex == -1) return itemSetting;
                 
                 // 查找对应的IsEnabled值
-                bool isEnabled = ExtractBoolValue(json, itemName, "IsEnabled");
-                itemSetting.IsEnabled = isEnabled;
+                itemSetting.IsEnabled = ExtractBoolValue(json, itemName, "IsEnabled");
                 
                 // 查找对应的PlayCount值
                 int playCount = ExtractIntValue(json, itemName, "PlayCount");
@@ -225,8 +224,7 @@ namespace PrinterManager.Services
                 itemSetting.PlayCount = Math.Max(1, Math.Min(3, playCount)); // 限制在1-3之间
                 
                 // 查找对应的AudioFile值
-                string audioFile = ExtractStringValue(json, itemName, "AudioFile");
-                itemSetting.AudioFile = audioFile;
+                itemSetting.AudioFile = ExtractStringValue(json, itemName, "AudioFile");
             }
             catch (Exception ex)
             {

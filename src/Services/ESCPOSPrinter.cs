@@ -203,9 +203,7 @@ namespace PrinterManager.Services
                 commands.AddRange(GetCutPaperCommands());
 
                 // 发送命令
-                bool success = SendESCPOSCommand(printer, commands.ToArray());
-
-                return success;
+                return SendESCPOSCommand(printer, commands.ToArray());
             }
             catch (Exception ex)
             {

@@ -1027,8 +1027,7 @@ namespace PrinterManager.Services
             try
             {
                 // 使用标准ESC/POS二维码命令（这个是打印机能识别的格式）
-                var qrCommand = GenerateStandardESCPOSQRCode(text, size, level);
-                return qrCommand.ToArray();
+                return GenerateStandardESCPOSQRCode(text, size, level).ToArray();
             }
             catch (Exception ex)
             {

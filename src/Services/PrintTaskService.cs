@@ -400,7 +400,7 @@ namespace PrinterManager.Services
                 }
                 
                 // 构建请求URL
-                var printWaitUrl = $"{PrinterManager.Config.DomainConfig.PrintWaitUrl}";
+                var printWaitUrl = DomainConfig.PrintWaitUrl;
                 
                 // 使用POST请求
                 using (var request = new HttpRequestMessage(HttpMethod.Post, printWaitUrl))

@@ -89,8 +89,8 @@ namespace PrinterManager.Services
                 sb.AppendLine($"  {{");
                 sb.AppendLine($"    \"Id\": \"{EscapeJsonString(printer.Id)}\",");
                 sb.AppendLine($"    \"Name\": \"{EscapeJsonString(printer.Name)}\",");
-                sb.AppendLine($"    \"Type\": \"{printer.Type.ToString()}\",");
-                sb.AppendLine($"    \"Status\": \"{printer.Status.ToString()}\",");
+                sb.AppendLine($"    \"Type\": \"{printer.Type}\",");
+                sb.AppendLine($"    \"Status\": \"{printer.Status}\",");
                 sb.AppendLine($"    \"IPAddress\": \"{EscapeJsonString(printer.IPAddress ?? "")}\",");
                 sb.AppendLine($"    \"Port\": \"{EscapeJsonString(printer.Port ?? "")}\",");
                 sb.AppendLine($"    \"Driver\": \"{EscapeJsonString(printer.Driver ?? "")}\",");

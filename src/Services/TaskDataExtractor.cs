@@ -421,8 +421,7 @@ namespace PrinterManager.Services
                 if (endIndex == int.MaxValue) return 0;
                 
                 string valueStr = json.Substring(startIndex, endIndex - startIndex).Trim();
-                int result = 0;
-                return int.TryParse(valueStr, out result) ? result : 0;
+                return int.TryParse(valueStr, out int result) ? result : 0;
             }
             catch
             {
@@ -627,8 +626,7 @@ namespace PrinterManager.Services
                         var colonIndex = trimmedContent.IndexOf(":");
                         if (colonIndex != -1 && colonIndex < trimmedContent.Length - 1)
                         {
-                            var channel = trimmedContent.Substring(colonIndex + 1).Trim();
-                            return channel;
+                            return trimmedContent.Substring(colonIndex + 1).Trim();
                         }
                     }
                 }
