@@ -704,7 +704,7 @@ namespace PrinterManager.Services
             // 添加足够的空白行再切纸
             for (int i = 0; i < 6; i++)
             {
-                commands.AddRange(new byte[] { 0x0A }); // 添加多个换行符
+                commands.AddRange(LF); // 添加多个换行符
             }
 
             // 添加切纸命令
