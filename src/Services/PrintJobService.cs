@@ -103,7 +103,7 @@ namespace PrinterManager.Services
             catch (Exception ex)
             {
                 // 记录错误但不抛出异常，确保UI可以继续工作
-                System.Console.WriteLine("获取打印任务时出错: " + ex.Message);
+                Console.WriteLine("获取打印任务时出错: " + ex.Message);
             }
             
             return jobs;
@@ -199,7 +199,7 @@ namespace PrinterManager.Services
             catch (Exception ex)
             {
                 // 记录错误但不抛出异常，确保UI可以继续工作
-                System.Console.WriteLine("获取打印任务时出错: " + ex.Message);
+                Console.WriteLine("获取打印任务时出错: " + ex.Message);
             }
             
             return jobs;
@@ -227,7 +227,7 @@ namespace PrinterManager.Services
             }
             catch (Exception ex)
             {
-                System.Console.WriteLine("暂停打印任务时出错: " + ex.Message);
+                Console.WriteLine("暂停打印任务时出错: " + ex.Message);
             }
             
             return false;
@@ -255,7 +255,7 @@ namespace PrinterManager.Services
             }
             catch (Exception ex)
             {
-                System.Console.WriteLine("恢复打印任务时出错: " + ex.Message);
+                Console.WriteLine("恢复打印任务时出错: " + ex.Message);
             }
             
             return false;
@@ -283,7 +283,7 @@ namespace PrinterManager.Services
             }
             catch (Exception ex)
             {
-                System.Console.WriteLine("取消打印任务时出错: " + ex.Message);
+                Console.WriteLine("取消打印任务时出错: " + ex.Message);
             }
             
             return false;

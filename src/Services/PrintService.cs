@@ -30,7 +30,7 @@ namespace PrinterManager.Services
             catch (Exception ex)
             {
                 // 记录日志
-                System.Console.WriteLine($"ESC/POS打印失败: {ex.Message}");
+                Console.WriteLine($"ESC/POS打印失败: {ex.Message}");
                 return false;
             }
         }

@@ -861,7 +861,7 @@ namespace PrinterManager.Services
         /// <returns>ESC/POS命令字节数组</returns>
         private byte[] GenerateESCPOSCommands(PrintTask task)
         {
-            var commands = new System.Collections.Generic.List<byte>();
+            var commands = new List<byte>();
             
             // 1. 初始化打印机 - Epson标准
             commands.AddRange(new byte[] { 0x1B, 0x40 }); // ESC @
@@ -968,7 +968,7 @@ namespace PrinterManager.Services
         /// <returns>字体大小命令字节数组</returns>
         private byte[] GetEpsonFontSizeCommand(int widthEnlarge, int heightEnlarge)
         {
-            var command = new System.Collections.Generic.List<byte>();
+            var command = new List<byte>();
             
             // 使用GS ! 命令设置字体大小
             byte fontSize = 0;
@@ -1033,7 +1033,7 @@ namespace PrinterManager.Services
             {
                 LogService.LogError($"生成二维码命令失败: {ex.Message}");
                 // 降级到文本形式
-                var fallback = new System.Collections.Generic.List<byte>();
+                var fallback = new List<byte>();
                 fallback.AddRange(GetEpsonTextCommand("◆二维码◆"));
                 fallback.AddRange(new byte[] { 0x0A });
                 fallback.AddRange(GetEpsonTextCommand(text));
@@ -1050,16 +1050,16 @@ namespace PrinterManager.Services
         /// <param name="size">尺寸 (1-16)</param>
         /// <param name="level">纠错级别 (48=L, 49=M, 50=Q, 51=H)</param>
         /// <returns>二维码命令</returns>
-        private System.Collections.Generic.List<byte> GenerateStandardESCPOSQRCode(string text, int size, int level)
+        private List<byte> GenerateStandardESCPOSQRCode(string text, int size, int level)
         {
-            var commands = new System.Collections.Generic.List<byte>();
+            var commands = new List<byte>();
             
             // 1. 设置模型：GS ( k 04 00 49 65 50 00
             commands.AddRange(new byte[] { 0x1D, 0x28, 0x6B, 0x04, 0x00, 0x31, 0x41, 0x32, 0x00 });
             
             // 2. 设置尺寸：GS ( k 03 00 49 67 n
             // size: 1-16
-            int adjustedSize = System.Math.Max(1, System.Math.Min(16, size > 0 ? size : 8));
+            int adjustedSize = Math.Max(1, Math.Min(16, size > 0 ? size : 8));
             commands.AddRange(new byte[] { 0x1D, 0x28, 0x6B, 0x03, 0x00, 0x31, 0x43, (byte)adjustedSize });
             
             // 3. 设置纠错级别：GS ( k 03 00 49 69 n
@@ -1093,7 +1093,7 @@ namespace PrinterManager.Services
         /// <returns>切纸命令</returns>
         private byte[] GetEpsonFeedAndCutCommand()
         {
-            var command = new System.Collections.Generic.List<byte>();
+            var command = new List<byte>();
             
             // 进纸命令 - Epson标准
             command.AddRange(new byte[] { 0x1B, 0x64, 0x06 }); // ESC d n (n=6行)

@@ -662,7 +662,7 @@ namespace PrinterManager.Services
     /// <summary>
     /// 打印任务事件参数
     /// </summary>
-    public class PrintTaskEventArgs : System.EventArgs
+    public class PrintTaskEventArgs : EventArgs
     {
         /// <summary>
         /// 任务数据

@@ -1381,7 +1381,7 @@ namespace PrinterManager.Views
                     object lockObj = new object();
 
                     // 扫描1-254的IP地址
-                    var threads = new List<System.Threading.Thread>();
+                    var threads = new List<Thread>();
                     int scannedCount = 0;
 
                     // 分批扫描，每批50个IP
@@ -1389,13 +1389,13 @@ namespace PrinterManager.Views
                     {
                         string targetIP = baseIP + i;
 
-                        var thread = new System.Threading.Thread(() =>
+                        var thread = new Thread(() =>
                         {
                             try
                             {
                                 int port = 9100;
 
-                                using (var client = new System.Net.Sockets.TcpClient())
+                                using (var client = new TcpClient())
                                 {
                                     client.ReceiveTimeout = 1000; // 1秒超时
                                     client.SendTimeout = 1000;
@@ -1547,13 +1547,13 @@ namespace PrinterManager.Views
 
             // 扫描范围是1-254（相同子网内）
             object lockObj = new object();
-            var threads = new List<System.Threading.Thread>();
+            var threads = new List<Thread>();
 
             // 分批扫描，每批50个IP
             for (int i = 1; i <= 254; i++)
             {
                 string targetIP = baseIP + i;
-                var thread = new System.Threading.Thread(() => CheckPrinterPortSync(targetIP, foundIPs, lockObj));
+                var thread = new Thread(() => CheckPrinterPortSync(targetIP, foundIPs, lockObj));
                 thread.Start();
                 threads.Add(thread);
 
@@ -1584,7 +1584,7 @@ namespace PrinterManager.Views
         {
             try
             {
-                using (var client = new System.Net.Sockets.TcpClient())
+                using (var client = new TcpClient())
                 {
                     client.ReceiveTimeout = 1000; // 1秒超时
                     client.SendTimeout = 1000;
@@ -1625,7 +1625,7 @@ namespace PrinterManager.Views
                         var properties = networkInterface.GetIPProperties();
                         foreach (var address in properties.UnicastAddresses)
                         {
-                            if (address.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
+                            if (address.Address.AddressFamily == AddressFamily.InterNetwork)
                             {
                                 var ip = address.Address.ToString();
                                 if (!ip.StartsWith("169.254")) // 排除Link-local地址
@@ -1970,11 +1970,11 @@ namespace PrinterManager.Views
                 try
                 {
                     // 使用ConfigurationService获取门店ID
-                    var configService = new PrinterManager.Services.ConfigurationService();
+                    var configService = new ConfigurationService();
                     string storeId = configService.GetStoreId();
                     if (string.IsNullOrEmpty(storeId))
                     {
-                        PrinterManager.Services.LogService.LogError("添加USB打印机到门店失败：门店ID为空");
+                        LogService.LogError("添加USB打印机到门店失败：门店ID为空");
                         return;
                     }
 
@@ -2014,11 +2014,11 @@ namespace PrinterManager.Views
                                     if (response.IsSuccessStatusCode)
                                     {
                                         string responseText = await response.Content.ReadAsStringAsync();
-                                        PrinterManager.Services.LogService.LogServiceStatus($"USB打印机添加成功，共添加{SelectedPrinters.Count}台打印机");
+                                        LogService.LogServiceStatus($"USB打印机添加成功，共添加{SelectedPrinters.Count}台打印机");
                                     }
                                     else
                                     {
-                                        PrinterManager.Services.LogService.LogError($"USB打印机上报失败：HTTP {(int)response.StatusCode} - {response.ReasonPhrase}");
+                                        LogService.LogError($"USB打印机上报失败：HTTP {(int)response.StatusCode} - {response.ReasonPhrase}");
                                     }
                                 }
                             }
@@ -2027,23 +2027,23 @@ namespace PrinterManager.Views
                     catch (TaskCanceledException)
                     {
                         // 请求超时或被取消
-                        PrinterManager.Services.LogService.LogError("USB打印机上报失败：请求超时");
+                        LogService.LogError("USB打印机上报失败：请求超时");
                     }
                     catch (HttpRequestException httpEx)
                     {
                         // HTTP请求失败
-                        PrinterManager.Services.LogService.LogError($"USB打印机上报失败：网络连接失败 - {httpEx.Message}");
+                        LogService.LogError($"USB打印机上报失败：网络连接失败 - {httpEx.Message}");
                     }
                     catch (Exception httpEx)
                     {
                         // 其他HTTP相关错误
-                        PrinterManager.Services.LogService.LogError($"USB打印机上报失败：{httpEx.Message}");
+                        LogService.LogError($"USB打印机上报失败：{httpEx.Message}");
                     }
                 }
                 catch (Exception ex)
                 {
                     // 其他异常（如参数错误）
-                    PrinterManager.Services.LogService.LogError($"USB打印机上报失败：{ex.Message}");
+                    LogService.LogError($"USB打印机上报失败：{ex.Message}");
                 }
             });
         }
