@@ -146,10 +146,10 @@ namespace PrinterManager.Services
                                         // 从端口名称中提取IP地址
                                         printer.IPAddress = port.Substring(3);
                                     }
-                    }
-                    else
-                    {
-                        printer.Type = PrinterType.Local;
+                                }
+                                else
+                                {
+                                    printer.Type = PrinterType.Local;
                                 }
                                 
                                 // 获取打印机状态
@@ -292,18 +292,18 @@ namespace PrinterManager.Services
                     // 增加超时时间到1000毫秒，提高扫描的可靠性
                     PingReply reply = await pingSender.SendPingAsync(ipAddress, 1000);
                     
-    if (reply.Status == IPStatus.Success)
-    {
-        // 简化处理，只返回IP地址扫描结果，不做打印机验证
-        // 后续再通过"验证可用性"按钮来验证打印机是否可用
-        return new Printer
-        {
-            Name = $"网络打印机 ({ipAddress})",
-            IPAddress = ipAddress,
-            Type = PrinterType.Network,
-            Status = PrinterStatus.Unknown
-        };
-    }
+                        if (reply.Status == IPStatus.Success)
+                        {
+                            // 简化处理，只返回IP地址扫描结果，不做打印机验证
+                            // 后续再通过"验证可用性"按钮来验证打印机是否可用
+                            return new Printer
+                            {
+                                Name = $"网络打印机 ({ipAddress})",
+                                IPAddress = ipAddress,
+                                Type = PrinterType.Network,
+                                Status = PrinterStatus.Unknown
+                            };
+                        }
                 }
             }
             catch (Exception)

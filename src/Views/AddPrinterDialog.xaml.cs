@@ -1123,91 +1123,91 @@ namespace PrinterManager.Views
                 var configPanel = new StackPanel();
                 configPanel.Margin = new Thickness(10);
 
-            // 打印机名称
-            var namePanel = new StackPanel();
-            namePanel.Margin = new Thickness(0, 0, 0, 15);
+                // 打印机名称
+                var namePanel = new StackPanel();
+                namePanel.Margin = new Thickness(0, 0, 0, 15);
 
-            var nameLabel = new TextBlock();
-            nameLabel.Text = "打印机名称";
-            nameLabel.Margin = new Thickness(0, 0, 0, 5);
+                var nameLabel = new TextBlock();
+                nameLabel.Text = "打印机名称";
+                nameLabel.Margin = new Thickness(0, 0, 0, 5);
 
-            _printerNameTextBox = new TextBox();
-            _printerNameTextBox.Height = 30;
-            _printerNameTextBox.Width = 270; // 设置固定宽度，对齐IP地址和按钮
-            _printerNameTextBox.HorizontalAlignment = HorizontalAlignment.Left;
-            _printerNameTextBox.VerticalContentAlignment = VerticalAlignment.Center;
-            _printerNameTextBox.Padding = new Thickness(5);
+                _printerNameTextBox = new TextBox();
+                _printerNameTextBox.Height = 30;
+                _printerNameTextBox.Width = 270; // 设置固定宽度，对齐IP地址和按钮
+                _printerNameTextBox.HorizontalAlignment = HorizontalAlignment.Left;
+                _printerNameTextBox.VerticalContentAlignment = VerticalAlignment.Center;
+                _printerNameTextBox.Padding = new Thickness(5);
 
-            namePanel.Children.Add(nameLabel);
-            namePanel.Children.Add(_printerNameTextBox);
+                namePanel.Children.Add(nameLabel);
+                namePanel.Children.Add(_printerNameTextBox);
 
-            // IP地址
-            var ipPanel = new StackPanel();
-            ipPanel.Margin = new Thickness(0, 0, 0, 15);
+                // IP地址
+                var ipPanel = new StackPanel();
+                ipPanel.Margin = new Thickness(0, 0, 0, 15);
 
-            var ipLabel = new TextBlock();
-            ipLabel.Text = "IP地址";
-            ipLabel.Margin = new Thickness(0, 0, 0, 5);
+                var ipLabel = new TextBlock();
+                ipLabel.Text = "IP地址";
+                ipLabel.Margin = new Thickness(0, 0, 0, 5);
 
-            // IP地址和扫描按钮的水平布局
-            var ipAndScanPanel = new StackPanel();
-            ipAndScanPanel.Orientation = Orientation.Horizontal;
+                // IP地址和扫描按钮的水平布局
+                var ipAndScanPanel = new StackPanel();
+                ipAndScanPanel.Orientation = Orientation.Horizontal;
 
-            _ipAddressTextBox = new TextBox();
-            _ipAddressTextBox.Height = 30;
-            _ipAddressTextBox.Width = 200;
-            _ipAddressTextBox.VerticalContentAlignment = VerticalAlignment.Center;
-            _ipAddressTextBox.Padding = new Thickness(5);
-            _ipAddressTextBox.Margin = new Thickness(0, 0, 10, 0);
+                _ipAddressTextBox = new TextBox();
+                _ipAddressTextBox.Height = 30;
+                _ipAddressTextBox.Width = 200;
+                _ipAddressTextBox.VerticalContentAlignment = VerticalAlignment.Center;
+                _ipAddressTextBox.Padding = new Thickness(5);
+                _ipAddressTextBox.Margin = new Thickness(0, 0, 10, 0);
 
-            // 扫描按钮
-            _scanButton = new Button();
-            _scanButton.Content = "扫描";
-            _scanButton.Width = 60;
-            _scanButton.Height = 30;
-            _scanButton.Click += ScanButton_Click;
+                // 扫描按钮
+                _scanButton = new Button();
+                _scanButton.Content = "扫描";
+                _scanButton.Width = 60;
+                _scanButton.Height = 30;
+                _scanButton.Click += ScanButton_Click;
 
-            ipAndScanPanel.Children.Add(_ipAddressTextBox);
-            ipAndScanPanel.Children.Add(_scanButton);
+                ipAndScanPanel.Children.Add(_ipAddressTextBox);
+                ipAndScanPanel.Children.Add(_scanButton);
 
-            ipPanel.Children.Add(ipLabel);
-            ipPanel.Children.Add(ipAndScanPanel);
+                ipPanel.Children.Add(ipLabel);
+                ipPanel.Children.Add(ipAndScanPanel);
 
-            // 纸张尺寸
-            var paperPanel = new StackPanel();
-            paperPanel.Orientation = Orientation.Horizontal;
-            paperPanel.Margin = new Thickness(0, 0, 0, 15);
+                // 纸张尺寸
+                var paperPanel = new StackPanel();
+                paperPanel.Orientation = Orientation.Horizontal;
+                paperPanel.Margin = new Thickness(0, 0, 0, 15);
 
-            _paper58mmCheckBox = new CheckBox();
-            _paper58mmCheckBox.Content = "58MM";
-            _paper58mmCheckBox.IsChecked = true;
-            _paper58mmCheckBox.Margin = new Thickness(0, 0, 20, 0);
-            _paper58mmCheckBox.VerticalAlignment = VerticalAlignment.Center;
-            _paper58mmCheckBox.Checked += NetworkPaperSize_Checked;
-            _paper58mmCheckBox.Unchecked += NetworkPaperSize_Unchecked;
+                _paper58mmCheckBox = new CheckBox();
+                _paper58mmCheckBox.Content = "58MM";
+                _paper58mmCheckBox.IsChecked = true;
+                _paper58mmCheckBox.Margin = new Thickness(0, 0, 20, 0);
+                _paper58mmCheckBox.VerticalAlignment = VerticalAlignment.Center;
+                _paper58mmCheckBox.Checked += NetworkPaperSize_Checked;
+                _paper58mmCheckBox.Unchecked += NetworkPaperSize_Unchecked;
 
-            _paper80mmCheckBox = new CheckBox();
-            _paper80mmCheckBox.Content = "80MM";
-            _paper80mmCheckBox.VerticalAlignment = VerticalAlignment.Center;
-            _paper80mmCheckBox.Checked += NetworkPaperSize_Checked;
-            _paper80mmCheckBox.Unchecked += NetworkPaperSize_Unchecked;
+                _paper80mmCheckBox = new CheckBox();
+                _paper80mmCheckBox.Content = "80MM";
+                _paper80mmCheckBox.VerticalAlignment = VerticalAlignment.Center;
+                _paper80mmCheckBox.Checked += NetworkPaperSize_Checked;
+                _paper80mmCheckBox.Unchecked += NetworkPaperSize_Unchecked;
 
-            paperPanel.Children.Add(_paper58mmCheckBox);
-            paperPanel.Children.Add(_paper80mmCheckBox);
+                paperPanel.Children.Add(_paper58mmCheckBox);
+                paperPanel.Children.Add(_paper80mmCheckBox);
 
-            configPanel.Children.Add(namePanel);
-            configPanel.Children.Add(ipPanel);
-            configPanel.Children.Add(paperPanel);
+                configPanel.Children.Add(namePanel);
+                configPanel.Children.Add(ipPanel);
+                configPanel.Children.Add(paperPanel);
 
-            PrinterListPanel.Children.Add(configPanel);
+                PrinterListPanel.Children.Add(configPanel);
 
-            // 重置按钮状态
-            TestPrintButton.IsEnabled = false;
-            NextButton.IsEnabled = false;
+                // 重置按钮状态
+                TestPrintButton.IsEnabled = false;
+                NextButton.IsEnabled = false;
 
-            // 添加输入验证
-            _printerNameTextBox.TextChanged += NetworkInputChanged;
-            _ipAddressTextBox.TextChanged += NetworkInputChanged;
+                // 添加输入验证
+                _printerNameTextBox.TextChanged += NetworkInputChanged;
+                _ipAddressTextBox.TextChanged += NetworkInputChanged;
             }
             catch (Exception ex)
             {
