@@ -206,17 +206,17 @@ namespace PrinterManager.Services
                         }
                         else
                         {
-                            // 新发现的打印机，直接记录当前状态
-                            _printerStatusCache[printerName] = currentStatus;
+                            // 新发现的打印机，以当前状态为准
                             previousStatus = currentStatus;
                         }
+
+                        // 记录当前状态（状态未改变时也更新，确保一致性）
+                        _printerStatusCache[printerName] = currentStatus;
                     }
 
                     // 检查状态是否发生变化
                     if (currentStatus != previousStatus)
                     {
-                        lock (_printerStatusCache) _printerStatusCache[printerName] = currentStatus;
-                        
                         // 触发状态变化事件
                         if (PrinterStatusChanged != null)
                         {
@@ -230,11 +230,6 @@ namespace PrinterManager.Services
 
                         string statusText = currentStatus ? "在线" : "断开";
                         LogService.LogInfo($"USB打印机状态变化: {printerName} -> {statusText}");
-                    }
-                    else
-                    {
-                        // 状态未改变，仅更新缓存确保一致性
-                        lock (_printerStatusCache) _printerStatusCache[printerName] = currentStatus;
                     }
                 }
             }
